@@ -285,8 +285,7 @@ namespace CV.MQ.Base
                 return connectionInfo;
             }
 
-            // mqResponse has not been decoded yet at this point, so errorResponse is still default
-            // here.
+            XMLDecoder.ReadXml(mqResponseFromInmacs, mqResponse);
             if (null != mqResponse && null != mqResponse.errorResponse && 0 < mqResponse.errorResponse.errorCode)
             {
                 msgLogger.DebugLvl(functionName, 1, "Error code [{0}], string [{1}] received for message queue connection request for client [{2}]",
@@ -296,7 +295,6 @@ namespace CV.MQ.Base
 
             msgLogger.DebugLvl(functionName, 1, "Response [{0}] received for message queue connection request for client [{1}]", mqResponseFromInmacs, qClientId);
 
-            XMLDecoder.ReadXml(mqResponseFromInmacs, mqResponse);
             connectionInfo.connectionString = mqResponse.connectionString;
             if (null != mqResponse.clientEntity)
             {

@@ -10,11 +10,11 @@ namespace CV.MQ.Base
     public class ThreadSpecific
     {
         /// <summary>
-        /// Only UserName is per thread; JobId has no ThreadStatic attribute and is shared by all
-        /// threads.
+        /// UserName and JobId are each per thread.
         /// </summary>
         [ThreadStatic]
         public static string UserName;
+        [ThreadStatic]
         public static ulong JobId;
     }
 
@@ -33,7 +33,7 @@ namespace CV.MQ.Base
                 {
                     _oJobId = 0;
                 }
-                // A zero job ID falls back to the shared ThreadSpecific.JobId.
+                // A zero job ID falls back to the calling thread's ThreadSpecific.JobId.
                 if (_oJobId == 0)
                 {
                     return ThreadSpecific.JobId;
