@@ -17,6 +17,13 @@ namespace CV.MQ.Base.Tests
             return name + "-" + Guid.NewGuid().ToString("N");
         }
 
+        private static BlockingCollection<string> Collect(ActiveMQSubscriber subscriber)
+        {
+            BlockingCollection<string> received = new BlockingCollection<string>();
+            subscriber.OnMessageReceived += received.Add;
+            return received;
+        }
+
         private static string Take(BlockingCollection<string> received)
         {
             string message;
@@ -29,8 +36,7 @@ namespace CV.MQ.Base.Tests
         {
             string queue = Unique("test.queue");
             QueueSubscriber subscriber = new QueueSubscriber(queue, Broker, Unique("queue-subscriber"));
-            BlockingCollection<string> received = new BlockingCollection<string>();
-            subscriber.OnMessageReceived += received.Add;
+            BlockingCollection<string> received = Collect(subscriber);
 
             TestSettings.Send("/queue/" + queue, "first");
             TestSettings.Send("/queue/" + queue, "second");
@@ -44,8 +50,7 @@ namespace CV.MQ.Base.Tests
         {
             string topic = Unique("test.topic");
             TopicSubscriber subscriber = new TopicSubscriber(topic, Broker, Unique("topic-subscriber"));
-            BlockingCollection<string> received = new BlockingCollection<string>();
-            subscriber.OnMessageReceived += received.Add;
+            BlockingCollection<string> received = Collect(subscriber);
 
             TestSettings.Send("/topic/" + topic, "news");
             Assert.Equal("news", Take(received));
@@ -57,8 +62,7 @@ namespace CV.MQ.Base.Tests
         {
             string queue = Unique("test.paused");
             QueueSubscriber subscriber = new QueueSubscriber(queue, Broker, Unique("paused-subscriber"));
-            BlockingCollection<string> received = new BlockingCollection<string>();
-            subscriber.OnMessageReceived += received.Add;
+            BlockingCollection<string> received = Collect(subscriber);
 
             subscriber.PauseConnection();
             Assert.True(subscriber.IsConnectionPaused);
