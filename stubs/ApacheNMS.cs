@@ -115,6 +115,7 @@ namespace Apache.NMS.ActiveMQ
         private bool started;
         private int lastConsumerId;
         private object lockObj = new Object();
+        private HashSet<string> receipts = new HashSet<string>();
         private ConcurrentDictionary<string, MessageConsumer> consumers = new ConcurrentDictionary<string, MessageConsumer>();
 
         internal Connection(string host, int port)
@@ -194,7 +195,16 @@ namespace Apache.NMS.ActiveMQ
             string id = Interlocked.Increment(ref lastConsumerId).ToString();
             MessageConsumer consumer = new MessageConsumer(this, id);
             consumers[id] = consumer;
-            transport.Send("SUBSCRIBE", "id:" + id, "destination:" + destination, "selector:" + selector, "ack:auto");
+            lock (lockObj)
+            {
+                // The broker's receipt tells that the subscription is in place before anything is
+                // published to it.
+                transport.Send("SUBSCRIBE", "id:" + id, "destination:" + destination, "selector:" + selector, "ack:auto", "receipt:" + id);
+                while (!receipts.Remove(id) && transport.IsConnected)
+                {
+                    Monitor.Wait(lockObj);
+                }
+            }
             return consumer;
         }
 
@@ -216,7 +226,13 @@ namespace Apache.NMS.ActiveMQ
             {
                 lock (lockObj)
                 {
-                    while (!started && transport.IsConnected)
+                    string receipt;
+                    if ("RECEIPT" == command && headers.TryGetValue("receipt-id", out receipt))
+                    {
+                        receipts.Add(receipt);
+                        Monitor.PulseAll(lockObj);
+                    }
+                    while ("MESSAGE" == command && !started && transport.IsConnected)
                     {
                         Monitor.Wait(lockObj);
                     }
@@ -229,6 +245,10 @@ namespace Apache.NMS.ActiveMQ
                     headers.TryGetValue("message-id", out messageId);
                     consumer.Deliver(new TextMessage(messageId, body));
                 }
+            }
+            lock (lockObj)
+            {
+                Monitor.PulseAll(lockObj);
             }
         }
     }
