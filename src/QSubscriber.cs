@@ -171,7 +171,7 @@ namespace CV.MQ.Base
         /// <summary>
         /// Cleanup connection
         /// </summary>
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (!isDisposed)
             {
@@ -216,7 +216,7 @@ namespace CV.MQ.Base
         /// <summary>
         /// Cleanup connection
         /// </summary>
-        public new void Dispose()
+        public override void Dispose()
         {
             if (!isDisposed)
             {
@@ -260,7 +260,7 @@ namespace CV.MQ.Base
         /// <summary>
         /// Cleanup connection
         /// </summary>
-        public new void Dispose()
+        public override void Dispose()
         {
             if (!isDisposed)
             {
