@@ -64,10 +64,8 @@ namespace CV.MQ.Base
         {
             string connectionString = string.Empty;
 
-            MQConnectInfo mqConnectInfo = new MQConnectInfo();
-
-            // The new MQConnectInfo created above is discarded here; a cache miss returns null.
-            mqConnectInfo = qCache.GetMessageQueueConnectionString(qClientId);
+            // A cache miss returns null.
+            MQConnectInfo mqConnectInfo = qCache.GetMessageQueueConnectionString(qClientId);
             if (mqConnectInfo != null && !(string.IsNullOrEmpty(mqConnectInfo.connectionString)))
             {
                 connectionString = mqConnectInfo.connectionString;
@@ -93,12 +91,9 @@ namespace CV.MQ.Base
         /// </summary>
         public int GetQConnectionServer(int qClientId)
         {
-            string connectionString = string.Empty;
-
-            MQConnectInfo mqConnectInfo = new MQConnectInfo();
             int qClientIdServerSide = 0;
 
-            mqConnectInfo = qCache.GetMessageQueueConnectionString(qClientId);
+            MQConnectInfo mqConnectInfo = qCache.GetMessageQueueConnectionString(qClientId);
             if (mqConnectInfo != null && !(string.IsNullOrEmpty(mqConnectInfo.connectionString)))
             {
                 qClientIdServerSide = mqConnectInfo.qclientIdServer;
@@ -139,7 +134,7 @@ namespace CV.MQ.Base
                 // key through the platform API. Any exception yields an empty string.
                 platformInfo.getValue(_sectionName, _regKey, out valueFromRegistry);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return valueFromRegistry;
@@ -154,7 +149,6 @@ namespace CV.MQ.Base
         {
             CVPlatformInfoCppSharp platformInfo = new CVPlatformInfoCppSharp();
 
-            string registryValueString = string.Empty;
             try
             {
                 string baseKey = "SOFTWARE";
@@ -163,7 +157,7 @@ namespace CV.MQ.Base
                 string regPath_HKLM = baseKey + "\\" + manufacturer + "\\" + product + "\\" + instanceName + "\\" + section;
                 platformInfo.setValue(section, regKey, val);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -172,7 +166,6 @@ namespace CV.MQ.Base
         {
             CVPlatformInfoCppSharp platformInfo = new CVPlatformInfoCppSharp();
 
-            string registryValueString = string.Empty;
             try
             {
                 string baseKey = "SOFTWARE";
@@ -181,7 +174,7 @@ namespace CV.MQ.Base
                 string regPath_HKLM = baseKey + "\\" + manufacturer + "\\" + product + "\\" + instanceName + "\\" + section;
                 platformInfo.setValue(section, regKey, val);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -314,7 +307,7 @@ namespace CV.MQ.Base
                 return connectionInfo;
             }
 
-            string[] partsFromResponse = new string[3];
+            string[] partsFromResponse;
             if (connectionInfo.connectionString.StartsWith("failover:(", StringComparison.InvariantCultureIgnoreCase))
             {
                 partsFromResponse = connectionInfo.connectionString.Split('(')[1].Split(')')[0].Split(':');
