@@ -81,8 +81,8 @@ namespace CV.MQ.Base
                     if (null != _logger)
                         return _logger;
 
-                    string ClientIDString = AppConf.getFocus();
-                    LogUtil.Initialize("MessageNotifier", ClientIDString, true);
+                    string instanceName = AppConf.getFocus();
+                    LogUtil.Initialize("MessageNotifier", instanceName, true);
                     _logger = LogUtil.getLogger("MessageNotifier");
                     
                 }

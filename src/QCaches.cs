@@ -103,8 +103,8 @@ namespace CV.MQ.Base
         /// Method to store the queue connection string for a client
         /// </summary>
         /// <param name="clientId">Client Id for which M.Q connect info is being stored</param>
-        /// <param name="connectionString">M.Q connect info for the client</param>
-        internal void AddMessageQueueConnectionString(int clientId, MQConnectInfo connectionString)
+        /// <param name="mqConnectInfo">M.Q connect info for the client</param>
+        internal void AddMessageQueueConnectionString(int clientId, MQConnectInfo mqConnectInfo)
         {
             var policy = new CacheItemPolicy();
             policy.AbsoluteExpiration = DateTime.Now.AddMinutes(cacheDurationInMins);
@@ -113,7 +113,7 @@ namespace CV.MQ.Base
 
             // Add does not replace an existing entry; a fresh value takes effect only after the
             // old one expires.
-            qCache.Add(new CacheItem(cacheKey, connectionString), policy);
+            qCache.Add(new CacheItem(cacheKey, mqConnectInfo), policy);
         }
 
     }
