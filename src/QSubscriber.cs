@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 namespace CV.MQ.Base
 {
     /// <summary>
-    /// Delegate to recieve message notifications
+    /// Delegate to receive message notifications
     /// </summary>
     /// <param name="message"></param>
     public delegate void QMessageReceivedDelegate(string message);
@@ -229,7 +229,7 @@ namespace CV.MQ.Base
     }
 
     /// <summary>
-    /// Encapsulation of a message banker connection using NMS libraries.
+    /// Encapsulation of a message broker connection using NMS libraries.
     /// Provides support for an OnMessageReceived event so consuming services
     /// may react to messages received.
     /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace CV.MQ.Base.Tests
 {
     /// <summary>
-    /// Matcher and enum caches and the debug log (J6-J8).
+    /// Matcher and enum caches and the debug log.
     /// </summary>
     public class CacheAndLoggerTests
     {

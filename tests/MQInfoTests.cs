@@ -5,8 +5,7 @@ using Xunit;
 namespace CV.MQ.Base.Tests
 {
     /// <summary>
-    /// Connection lookups (J1-J5); one class, so the server's table is changed by one test at a
-    /// time.
+    /// Connection lookups; one class, so the server's table is changed by one test at a time.
     /// </summary>
     public class MQInfoTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace CV.MQ.Base.Tests
 {
     /// <summary>
-    /// Subscribers on the real broker (J9-J11), each with its own client ID and destination.
+    /// Subscribers on the real broker, each with its own client ID and destination.
     /// </summary>
     public class SubscriberTests
     {
